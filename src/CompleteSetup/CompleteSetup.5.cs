@@ -697,6 +697,16 @@ namespace ValneTec.CompleteSetup
             UpdateDataResources();
         }
 
+        private void UpdateDataResources()
+        {
+            WriteInLogFile("Update data of the AV_Resources table");
+
+            // The GUID column is added with no default, so an old row's GUID is NULL; it is made
+            // empty first, for UpdateDataTableGUIDField gives a GUID to the empty ones.
+            QueryFactory.GetQuery().Execute("UPDATE AV_Resources SET [GUID]='' WHERE [GUID] IS NULL");
+            UpdateDataTableGUIDField("AV_Resources", "ResourceId", "GUID");
+        }
+
         private void UpdateStructResources()
         {
             WriteInLogFile("Add or update the AV_Resources table");

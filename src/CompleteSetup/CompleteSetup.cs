@@ -258,6 +258,26 @@ namespace ValneTec.CompleteSetup
             tableUpdater.Update();
         }
 
+        private void UpgradeTableUsersSharing()
+        {
+            WriteInLogFile("Add or update the AV_Users_Sharing table");
+
+            string queryCreateTable = "CREATE TABLE [AV_Users_Sharing] ([Name] nvarchar(255))";
+            QueryFactory.GetQuery().Execute(queryCreateTable);
+
+            const string tableName = "AV_Users_Sharing";
+            TableUpdater tableUpdater = new TableUpdater(tableName);
+            tableUpdater.AddField(new FieldUpdater("ObjectType", FieldUpdater.eFieldType.Text, 50, string.Empty));
+            tableUpdater.AddField(new FieldUpdater("ObjectId", FieldUpdater.eFieldType.Long, 0));
+            tableUpdater.AddField(new FieldUpdater("ContactType", FieldUpdater.eFieldType.Long, 0));
+            tableUpdater.AddField(new FieldUpdater("ContactId", FieldUpdater.eFieldType.Long, 0));
+            tableUpdater.AddField(new FieldUpdater("SurveyId", FieldUpdater.eFieldType.Long, 0));
+            tableUpdater.AddField(new FieldUpdater("Permission", FieldUpdater.eFieldType.Long, 1));
+            tableUpdater.AddField(new FieldUpdater("ReSharingPermission", FieldUpdater.eFieldType.Long, 0));
+            tableUpdater.AddDbObjectFields();
+            tableUpdater.Update();
+        }
+
         private void UpdateStructTableUsersDefaultSharing()
         {
             WriteInLogFile("Add or update the AV_Users_DefaultSharing table");
