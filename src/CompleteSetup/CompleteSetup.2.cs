@@ -77,7 +77,7 @@ namespace ValneTec.CompleteSetup
 
             // The base set is added only when the table has no HtmlJavascript templates at all. It
             // is independent of the revision check below. On a fresh database (count 0, revision
-            // 0) both blocks run, giving 20 base plus 15 newer templates, 35 rows in all.
+            // 0) both blocks run, giving 25 base plus 15 newer templates, 40 rows in all.
             if (countChartTemplates == 0)
             {
                 chartNames.Add("Default Column");
