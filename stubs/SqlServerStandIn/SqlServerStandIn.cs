@@ -89,6 +89,15 @@ namespace SqlServerStandIn
             }
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                Close();
+            }
+            base.Dispose(disposing);
+        }
+
         public override void ChangeDatabase(string databaseName) => throw new NotSupportedException();
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => _mInner.BeginTransaction();
         protected override DbCommand CreateDbCommand() => new StandInCommand(this, _mInner.CreateCommand());

@@ -172,6 +172,7 @@ namespace ValneTec.Tests
                 install.Execute("INSERT INTO AV_Menus (Name, MenuOrder, ParentId) VALUES ('mnuNext', 3, 3)");
                 install.Execute("INSERT INTO AV_Menus (Name, MenuOrder, ParentId) VALUES ('mnuTasksScheduler', 9, 3)");
                 install.Execute("INSERT INTO AV_Language (LanguageId) VALUES (1036)");
+                install.Execute("INSERT INTO AV_Rights (RightName) VALUES ('admin')");
                 install.Execute("INSERT INTO AV_Users DEFAULT VALUES");
                 install.Execute("INSERT INTO AV_Users DEFAULT VALUES");
                 install.Execute("INSERT INTO AV_Surveys (Name) VALUES ('s')");
@@ -195,6 +196,7 @@ namespace ValneTec.Tests
                 Assert.Equal(new object[] { 2057, 1036 }, install.Column("SELECT LanguageId FROM AV_ScriptKeyWords WHERE KeyWordId=47").ToArray());
                 Assert.Equal("fr", install.Scalar("SELECT TwoIsoLetter FROM AV_Language"));
                 Assert.Equal(true, install.Scalar("SELECT IsTranslated FROM AV_Language"));
+                Assert.Equal(new object[] { "admin", 0 }, new[] { "RightName", "Version" }.Select(column => install.Scalar("SELECT " + column + " FROM AV_Rights")).ToArray());
                 Assert.Equal(2, install.Column("SELECT DISTINCT AuthencityToken FROM AV_Users WHERE AuthencityToken<>''").Count);
                 Assert.Equal(2, install.Column("SELECT DISTINCT GUID FROM AV_Users WHERE GUID<>''").Count);
                 Assert.Contains("defaultView", install.Scalar("SELECT UIPreferences FROM AV_Users").ToString());
