@@ -110,7 +110,8 @@ namespace ValneTec.CompleteSetup
 
             // Concatenates Major, Minor, Build and Revision as text before converting. With a
             // Version built from only two or three parts, Build or Revision is -1, and the minus
-            // sign ends up inside the string.
+            // sign ends up inside the string. These numbers only bound the translation files
+            // (5400_Translations.txt); the versions themselves are compared below.
             int verCurrent =
                 Converter.ToInt(currentVersion.Major.ToString() + currentVersion.Minor + currentVersion.Build +
                                 currentVersion.Revision);
@@ -120,7 +121,7 @@ namespace ValneTec.CompleteSetup
 
             #endregion
 
-            if ((verCurrent < 5320) || (verDBDatabase < 5310))
+            if ((currentVersion < new Version(5, 3, 2)) || (databaseDBVersion < new Version(5, 3, 1)))
             {
                 IsDatabaseUpdated = (isEqualMajor && isEqualMinor && isEqualBuild);
 

@@ -147,12 +147,14 @@ namespace ValneTec.Tests
             }
         }
 
-        [Fact]
-        public void ADatabaseTooOldToUpgradeIsLeftToTheUpdater()
+        [Theory]
+        [InlineData("5.2.0.0")]
+        [InlineData("5.2.10.0")]
+        public void ADatabaseTooOldToUpgradeIsLeftToTheUpdater(string version)
         {
             using (Installation install = new Installation())
             {
-                install.Execute("UPDATE AV_DatabaseVersion SET Version='5.2.0.0'");
+                install.Execute("UPDATE AV_DatabaseVersion SET Version='" + version + "'");
 
                 install.Setup.Verify();
 
@@ -160,7 +162,7 @@ namespace ValneTec.Tests
                 Assert.False(install.Setup.IsDatabaseUpdated);
                 Assert.Empty(install.Columns("AV_CCAServers"));
                 Assert.Contains("GUID", install.Columns("AV_Servers"));
-                Assert.Equal("5.2.0.0", install.Scalar("SELECT Version FROM AV_DatabaseVersion"));
+                Assert.Equal(version, install.Scalar("SELECT Version FROM AV_DatabaseVersion"));
             }
         }
 
