@@ -63,15 +63,19 @@ namespace ValneTec
             try
             {
                 //trying to stop the service and remove it from windows registry
-                ServiceController oSc = new ServiceController("ValneTec");
-                // Reading Status throws when no service named "ValneTec" is registered, so
-                // reaching the next line is what shows a previous installation exists.
-                ServiceControllerStatus currentStatus = oSc.Status;
-                // The flag is set before Stop, so the old copy is still removed when Stop throws,
-                // for example because the service is already stopped.
-                foundPreviousInstallation = true;
-                WriteLine("The service already exist, stop it for reinstallation ...");
-                oSc.Stop();
+                // The controller is disposed before the old copy is removed, so its handle does not
+                // keep the old service marked for deletion.
+                using (ServiceController oSc = new ServiceController("ValneTec"))
+                {
+                    // Reading Status throws when no service named "ValneTec" is registered, so
+                    // reaching the next line is what shows a previous installation exists.
+                    ServiceControllerStatus currentStatus = oSc.Status;
+                    // The flag is set before Stop, so the old copy is still removed when Stop
+                    // throws, for example because the service is already stopped.
+                    foundPreviousInstallation = true;
+                    WriteLine("The service already exist, stop it for reinstallation ...");
+                    oSc.Stop();
+                }
             }
             catch
             {

@@ -492,16 +492,20 @@ namespace ValneTec.CompleteSetup
             dbFields2["Definition"].Value = "/** SHARED STYLES ACROSS LAYOUTS */\r\n\r\n/** Header & Footer */\r\nheader, footer {\r\n    background : #444;\r\n    color : #fff;\r\n    border-bottom: 1px solid #000;\r\n    border-top: 1px solid #000;\r\n}\r\nheader a, footer a { color : #fff;}\r\n#footer_right      { color: #ddd; }\r\n\r\n/** Main menu */\r\n#main_menu         { background: #f0f0f0; }\r\n\r\n/** Command, action, button */\r\n#apply {\r\n    color       : #eee;\r\n    background  : #007dc5;\r\n    border      : 1px solid #0070B1;\r\n    border-radius: 2px;\r\n    transition  : all ease-in-out .3s;\r\n}\r\n#apply:hover {\r\n    color       : #fff;\r\n    background  : #0070B1;\r\n}\r\n#reset          { color: #444; }\r\n#download {\r\n    text-decoration         : none;\r\n    border                  : 1px solid #aaa;\r\n    transition              : all ease-in-out .3s;\r\n    font-weight             : bold;\r\n    color                   : #666;\r\n}\r\n#download:hover        { border : 1px solid #888; }\r\n\r\n/** List of portfolio items */\r\n.portfolio-item-type { background: url('Styles/analysis_spritesheet_20x20.png') no-repeat; }\r\n\r\n/* section page */\r\n.portfolio-item-type.section-page { background-position:-180px 0; }\r\nli:hover .portfolio-item-type.section-page {background-position: -180px -20px; }\r\nli.selected .portfolio-item-type.section-page {background-position: -200px -80px;}\r\n.select2-results .select2-highlighted .portfolio-item-type.section-page {background-position: -200px -80px;}\r\n\r\n/* cross tab */\r\n.portfolio-item-type.cross-tab    { background-position: -500px -40px; }\r\nli:hover .portfolio-item-type.cross-tab {background-position: -500px -20px;}\r\nli.selected .portfolio-item-type.cross-tab {background-position: -500px 0;}\r\n.select2-results .select2-highlighted .portfolio-item-type.cross-tab {background-position: -500px 0;}\r\n\r\n/* raw data */\r\n.portfolio-item-type.raw-data     { background-position: -480px -160px; }\r\nli:hover .portfolio-item-type.raw-data     { background-position: -480px -140px; }\r\nli.selected .portfolio-item-type.raw-data {background-position: -480px -100px}\r\n.select2-results .select2-highlighted .portfolio-item-type.raw-data {background-position: -480px -100px}\r\n\r\n\r\n/** Table of content */\r\n#toc                             { background: #5B5B5B; }\r\n#toc_content a                   { color:#eee; text-decoration: none; }\r\n#toc_content a:hover             { color :#fff; }\r\n#toc_content .active             { background : #0094e4; }\r\n#toc_content .pagination-current { color : #fff; }\r\n#toc_content .pagination-icon    { background: url('Styles/analysis_spritesheet_20x20.png') no-repeat; }\r\n#toc_content .pagination-icon.pagination-table { background-position: -260px -163px; }\r\n#toc_content .pagination-icon.pagination-chart { background-position: -280px -43px; }\r\n\r\n\r\n/** SPECIFIC STYLES FOR SIDEBAR LAYOUT (Prefix by .layout-sidebar) */\r\n\r\n/** Sidebar */\r\n.layout-sidebar section#main aside {\r\n    background      : #ddd;\r\n    border-right    : 1px solid #ccc;\r\n}\r\n\r\n/** List of portfolio items */\r\n.layout-sidebar #items_list {\r\n    padding-top: 25px;\r\n    border-top: 1px solid rgb(204,204,204);\r\n}\r\n\r\n.layout-sidebar #items li a {\r\n    color: #444;\r\n    text-decoration: none;\r\n}\r\n\r\n.layout-sidebar #items li a:hover {\r\n    color: #222;\r\n    text-decoration: underline;\r\n}\r\n\r\n/** List of portfolio items */\r\n.layout-sidebar #items li.selected {\r\n    background : #0094e4;\r\n}\r\n.layout-sidebar #items li.selected a.portfolio-item-name {\r\n    color : #fff;\r\n}\r\n/** Download btn */\r\n.layout-sidebar #download {\r\n    background              : #ccc;\r\n}\r\n.layout-sidebar #download:hover {\r\n    background          : #aaa;\r\n    color               : #444;\r\n}\r\n\r\n/**  SPECIFIC STYLES FOR HORIZONTAL MENU LAYOUT (Prefix by .layout-horizontal)*/\r\n\r\n/** Horizontal menu */\r\n.layout-horizontal-menu #main_menu {\r\n    border-bottom   : 1px solid #bbb;\r\n}\r\n\r\n/** Layout download */\r\n.layout-horizontal-menu #download {\r\n    background              : #ddd;\r\n}\r\n.layout-horizontal-menu #download:hover {\r\n    background              : #bbb;\r\n    color                   : #666;\r\n}";
             dbFields2["Version"].Value = (int)PortfolioLinkTheme.eVersion._100;
 
-            transaction.Add(Query.GetInsertQuery("AV_PortfolioLinks_Themes", dbFields2));
+            // The share row refers to the identity that the theme insert gets, which is not 1 once
+            // themes were deleted. The share is written only if the theme is.
+            int themeId = 0;
+            if (!q.Execute(Query.GetInsertQuery("AV_PortfolioLinks_Themes", dbFields2), ref themeId, "AV_PortfolioLinks_Themes", "PortfolioLinkThemeId"))
+            {
+                return;
+            }
 
-            // The share row hard-codes ObjectId 1, which assumes the theme inserted just above got
-            // identity 1. That holds only while the table was empty and its identity seed is
-            // unchanged. The Name value is the comma-joined object type, object id, contact type
-            // and contact id.
+            // The Name value is the comma-joined object type, object id, contact type and contact
+            // id.
             string queryShareTheme = string.Format(
 				"INSERT INTO AV_Users_Sharing(Name,ObjectType,ObjectId,ContactType,ContactId,SurveyId,Permission,ReSharingPermission,UserId,CreationDate,UpdatedBy,UpdateDate,DeletedBy,DeletionDate,isDeleted) VALUES ('{0},{1},{2},{3}','{0}', {1}, {2}, {3}, {4}, 1, 0, {5}, {6}, {7}, {8}, 0, 0, 0)",
 				"portfoliolinktheme", // {0} ObjectType
-				1, // {1} ObjectId
+				themeId, // {1} ObjectId
 				(int)SyvonixUsers.Right.eType.PortfolioLinksThemes, // {2} ContactType
 				0, // {3} ContactId
 				0, // {4} SurveyId
@@ -509,8 +513,6 @@ namespace ValneTec.CompleteSetup
 				DateTime.Now.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture), // {6} CreationDate
 				1, // {7} UpdatedBy
 				DateTime.Now.ToOADate().ToString(System.Globalization.CultureInfo.InvariantCulture)); // {8} UpdateDate
-            // The share is added to the same transaction as the theme insert, so the share row is
-            // written only if the theme is.
             transaction.Add(queryShareTheme);
             q.Execute(transaction);
         }

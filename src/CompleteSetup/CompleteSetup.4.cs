@@ -418,6 +418,7 @@ namespace ValneTec.CompleteSetup
                 }
                 line = reader.ReadLine();
             }
+            reader.Close();
             // All inserts and updates from one file run in a single transaction, and only if the
             // file produced at least one statement.
             if (transaction.Count > 0)
