@@ -15,7 +15,7 @@ namespace ValneTec.CompleteSetup
 {
     public partial class CompleteSetup : ICompleteSetup
     {
-        #region "'Private methods"
+        #region Private methods
         private void AddAdditionalTranslations()
         {
             WriteEvent("Update additional translations", EventLogEntryType.Information);
@@ -149,7 +149,7 @@ namespace ValneTec.CompleteSetup
 
         #endregion
 
-        #region "'Constructors"
+        #region Constructors
 
         /// <summary>
         /// Both flags start false, so AddExampleSurvey does nothing until VerifyFreshInstall has
@@ -164,7 +164,7 @@ namespace ValneTec.CompleteSetup
 
         #endregion
 
-        #region "'Public methods"
+        #region Public methods
         public void AddExampleSurvey()
         {
             // IsCompleteSetup is set only when VerifyFreshInstall reaches its end, and
