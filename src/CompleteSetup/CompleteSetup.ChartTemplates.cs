@@ -286,7 +286,7 @@ namespace ValneTec.CompleteSetup
             // setup got this far. After this, a later run skips the whole method as long as
             // templates exist. Any early return above leaves the revision untouched, so the next
             // setup run retries.
-            query.Execute("UPDATE AV_DatabaseVersion SET ChartLibraryRevision=" + ((int)1).ToString());
+            query.Execute("UPDATE AV_DatabaseVersion SET ChartLibraryRevision=1");
 
             // All sharing inserts go into one transaction, so they are executed together by the
             // single Execute call below.

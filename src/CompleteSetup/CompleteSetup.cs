@@ -429,7 +429,7 @@ namespace ValneTec.CompleteSetup
 
                 dbFields["KeyWordCaption"].Value = "Moyenne";
                 dbFields["KeyWordInsertion"].Value = "MOY( )";
-                dbFields["LanguageId"].Value = 0x40c;
+                dbFields["LanguageId"].Value = 1036;
                 transaction.Add(Query.GetInsertQuery("AV_ScriptKeyWords", dbFields));
             }
 
