@@ -290,7 +290,7 @@ namespace ValneTec.CompleteSetup
 
             // All sharing inserts go into one transaction, so they are executed together by the
             // single Execute call below.
-            QueryTransaction queryTransaction1 = new QueryTransaction();
+            QueryTransaction shareTransaction = new QueryTransaction();
             foreach (int insertedChartId in insertedChartIds)
             {
                 //Add a sharing entry for each inserted chart template
@@ -311,12 +311,12 @@ namespace ValneTec.CompleteSetup
                 // For template id 42 it reads "charttemplate,42,<ApplyTo>,<ContactType>".
                 // Permission is 1 and ReSharingPermission is 0. The entry is shared with everyone,
                 // uses survey 0, and is not deleted.
-                queryTransaction1.Add(shareInsertQuery);
+                shareTransaction.Add(shareInsertQuery);
             }
 
             // Only the first exception recorded by the query object is reported, replacing the
             // generic text when present.
-            if (query.Execute(queryTransaction1) == false)
+            if (query.Execute(shareTransaction) == false)
             {
                 // This is the fallback message, used when the transaction fails without a recorded
                 // exception.

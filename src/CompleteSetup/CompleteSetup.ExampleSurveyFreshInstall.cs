@@ -31,79 +31,79 @@ namespace ValneTec.CompleteSetup
                 }
             }
 
-            var oTranslationsToAdds = new ArrayList();
-            oTranslationsToAdds.Add(new ArrayList { "calcEffectiveBase", 2057, 10, "Effective base" });
-            oTranslationsToAdds.Add(new ArrayList { "calcEffectiveBase", 1036, 10, "Base effective" });
-            oTranslationsToAdds.Add(new ArrayList { "calcResponseMode", 2057, 10, "Response mode" });
-            oTranslationsToAdds.Add(new ArrayList { "calcResponseMode", 1036, 10, "Mode de réponse" });
-            oTranslationsToAdds.Add(new ArrayList
+            var oTranslationsToAdd = new ArrayList();
+            oTranslationsToAdd.Add(new ArrayList { "calcEffectiveBase", 2057, 10, "Effective base" });
+            oTranslationsToAdd.Add(new ArrayList { "calcEffectiveBase", 1036, 10, "Base effective" });
+            oTranslationsToAdd.Add(new ArrayList { "calcResponseMode", 2057, 10, "Response mode" });
+            oTranslationsToAdd.Add(new ArrayList { "calcResponseMode", 1036, 10, "Mode de réponse" });
+            oTranslationsToAdd.Add(new ArrayList
                 { "calcAvgNumResponses", 2057, 10, "Average number of responses" });
-            oTranslationsToAdds.Add(new ArrayList { "calcAvgNumResponses", 1036, 10, "Nombre moyen de réponses" });
-            oTranslationsToAdds.Add(new ArrayList { "calcMode", 2057, 10, "Mode" });
-            oTranslationsToAdds.Add(new ArrayList { "calcMode", 1036, 10, "Mode" });
-            oTranslationsToAdds.Add(new ArrayList { "calcPercentile", 2057, 10, "Percentile" });
-            oTranslationsToAdds.Add(new ArrayList { "calcPercentile", 1036, 10, "Percentile" });
-            oTranslationsToAdds.Add(new ArrayList { "calcScriptCount", 2057, 10, "Script (count)" });
-            oTranslationsToAdds.Add(new ArrayList { "calcScriptCount", 1036, 10, "Script (effectif)" });
-            oTranslationsToAdds.Add(new ArrayList { "calcScriptFrequency", 2057, 10, "Script (frequency)" });
-            oTranslationsToAdds.Add(new ArrayList { "calcScriptFrequency", 1036, 10, "Script (fréquence)" });
-            oTranslationsToAdds.Add(new ArrayList { "calcScriptBase", 2057, 10, "Script (base)" });
-            oTranslationsToAdds.Add(new ArrayList { "calcScriptBase", 1036, 10, "Script (base)" });
-            oTranslationsToAdds.Add(new ArrayList { "calcRowSig", 2057, 10, "Row significance" });
-            oTranslationsToAdds.Add(new ArrayList { "calcRowSig", 1036, 10, "Significativité en ligne" });
-            oTranslationsToAdds.Add(new ArrayList { "calcMentionRateAcross", 2057, 10, "Mention rate across" });
-            oTranslationsToAdds.Add(new ArrayList { "calcMentionRateAcross", 1036, 10, "Taux d'importance horizontal" });
-            oTranslationsToAdds.Add(new ArrayList { "calcMentionRateDown", 2057, 10, "Mention rate down" });
-            oTranslationsToAdds.Add(new ArrayList { "calcMentionRateDown", 1036, 10, "Taux d'importance vertical" });
-            oTranslationsToAdds.Add(new ArrayList
+            oTranslationsToAdd.Add(new ArrayList { "calcAvgNumResponses", 1036, 10, "Nombre moyen de réponses" });
+            oTranslationsToAdd.Add(new ArrayList { "calcMode", 2057, 10, "Mode" });
+            oTranslationsToAdd.Add(new ArrayList { "calcMode", 1036, 10, "Mode" });
+            oTranslationsToAdd.Add(new ArrayList { "calcPercentile", 2057, 10, "Percentile" });
+            oTranslationsToAdd.Add(new ArrayList { "calcPercentile", 1036, 10, "Percentile" });
+            oTranslationsToAdd.Add(new ArrayList { "calcScriptCount", 2057, 10, "Script (count)" });
+            oTranslationsToAdd.Add(new ArrayList { "calcScriptCount", 1036, 10, "Script (effectif)" });
+            oTranslationsToAdd.Add(new ArrayList { "calcScriptFrequency", 2057, 10, "Script (frequency)" });
+            oTranslationsToAdd.Add(new ArrayList { "calcScriptFrequency", 1036, 10, "Script (fréquence)" });
+            oTranslationsToAdd.Add(new ArrayList { "calcScriptBase", 2057, 10, "Script (base)" });
+            oTranslationsToAdd.Add(new ArrayList { "calcScriptBase", 1036, 10, "Script (base)" });
+            oTranslationsToAdd.Add(new ArrayList { "calcRowSig", 2057, 10, "Row significance" });
+            oTranslationsToAdd.Add(new ArrayList { "calcRowSig", 1036, 10, "Significativité en ligne" });
+            oTranslationsToAdd.Add(new ArrayList { "calcMentionRateAcross", 2057, 10, "Mention rate across" });
+            oTranslationsToAdd.Add(new ArrayList { "calcMentionRateAcross", 1036, 10, "Taux d'importance horizontal" });
+            oTranslationsToAdd.Add(new ArrayList { "calcMentionRateDown", 2057, 10, "Mention rate down" });
+            oTranslationsToAdd.Add(new ArrayList { "calcMentionRateDown", 1036, 10, "Taux d'importance vertical" });
+            oTranslationsToAdd.Add(new ArrayList
                 { "calcColOnColSig", 2057, 10, "Column on column significance" });
-            oTranslationsToAdds.Add(new ArrayList { "calcColOnColSig", 1036, 10, "Significativité colonne sur colonne" });
-            oTranslationsToAdds.Add(new ArrayList { "calcTestPairedPreference", 2057, 10, "Paired preference" });
-            oTranslationsToAdds.Add(new ArrayList { "calcTestPairedPreference", 1036, 10, "Préférence par paire" });
-            oTranslationsToAdds.Add(new ArrayList { "calcTestKhi2", 2057, 10, "Khi2  test" });
-            oTranslationsToAdds.Add(new ArrayList { "calcTestKhi2", 1036, 10, "Test du Khi2 " });
-            oTranslationsToAdds.Add(new ArrayList { "calcTestCorrelation", 2057, 10, "Correlation" });
-            oTranslationsToAdds.Add(new ArrayList { "calcTestCorrelation", 1036, 10, "Corrélation" });
-            oTranslationsToAdds.Add(new ArrayList
+            oTranslationsToAdd.Add(new ArrayList { "calcColOnColSig", 1036, 10, "Significativité colonne sur colonne" });
+            oTranslationsToAdd.Add(new ArrayList { "calcTestPairedPreference", 2057, 10, "Paired preference" });
+            oTranslationsToAdd.Add(new ArrayList { "calcTestPairedPreference", 1036, 10, "Préférence par paire" });
+            oTranslationsToAdd.Add(new ArrayList { "calcTestKhi2", 2057, 10, "Khi2  test" });
+            oTranslationsToAdd.Add(new ArrayList { "calcTestKhi2", 1036, 10, "Test du Khi2 " });
+            oTranslationsToAdd.Add(new ArrayList { "calcTestCorrelation", 2057, 10, "Correlation" });
+            oTranslationsToAdd.Add(new ArrayList { "calcTestCorrelation", 1036, 10, "Corrélation" });
+            oTranslationsToAdd.Add(new ArrayList
                 { "calcArithmeticStatNumber", 2057, 10, "Arithmetic statistic calculation (number)" });
-            oTranslationsToAdds.Add(new ArrayList
+            oTranslationsToAdd.Add(new ArrayList
                 { "calcArithmeticStatNumber", 1036, 10, "Arithmétique statistique sur calculs (nombre)" });
-            oTranslationsToAdds.Add(new ArrayList
+            oTranslationsToAdd.Add(new ArrayList
                 { "calcArithmeticStatString", 2057, 10, "Arithmetic statistic calculation (string)" });
-            oTranslationsToAdds.Add(new ArrayList
+            oTranslationsToAdd.Add(new ArrayList
                 { "calcArithmeticStatString", 1036, 10, "Arithmétique statistique sur calculs (chaîne)" });
-            oTranslationsToAdds.Add(new ArrayList { "optSelectedResponses", 2057, 15, "Selected responses" });
-            oTranslationsToAdds.Add(new ArrayList { "optSelectedResponses", 1036, 15, "Réponses sélectionnées" });
-            oTranslationsToAdds.Add(new ArrayList { "optQuestionBase", 2057, 15, "Question base" });
-            oTranslationsToAdds.Add(new ArrayList { "optQuestionBase", 1036, 15, "Base question" });
-            oTranslationsToAdds.Add(new ArrayList { "optAnsweringBase", 2057, 15, "Answering base" });
-            oTranslationsToAdds.Add(new ArrayList { "optAnsweringBase", 1036, 15, "Base répondants" });
-            oTranslationsToAdds.Add(new ArrayList { "optSelectedSubPop", 2057, 15, "Selected filter" });
-            oTranslationsToAdds.Add(new ArrayList { "optSelectedSubPop", 1036, 15, "Filtre sélectionné" });
-            oTranslationsToAdds.Add(new ArrayList { "optAllInterviews", 2057, 15, "All interviews" });
-            oTranslationsToAdds.Add(new ArrayList { "optAllInterviews", 1036, 15, "Toutes les interviews" });
-            oTranslationsToAdds.Add(new ArrayList
+            oTranslationsToAdd.Add(new ArrayList { "optSelectedResponses", 2057, 15, "Selected responses" });
+            oTranslationsToAdd.Add(new ArrayList { "optSelectedResponses", 1036, 15, "Réponses sélectionnées" });
+            oTranslationsToAdd.Add(new ArrayList { "optQuestionBase", 2057, 15, "Question base" });
+            oTranslationsToAdd.Add(new ArrayList { "optQuestionBase", 1036, 15, "Base question" });
+            oTranslationsToAdd.Add(new ArrayList { "optAnsweringBase", 2057, 15, "Answering base" });
+            oTranslationsToAdd.Add(new ArrayList { "optAnsweringBase", 1036, 15, "Base répondants" });
+            oTranslationsToAdd.Add(new ArrayList { "optSelectedSubPop", 2057, 15, "Selected filter" });
+            oTranslationsToAdd.Add(new ArrayList { "optSelectedSubPop", 1036, 15, "Filtre sélectionné" });
+            oTranslationsToAdd.Add(new ArrayList { "optAllInterviews", 2057, 15, "All interviews" });
+            oTranslationsToAdd.Add(new ArrayList { "optAllInterviews", 1036, 15, "Toutes les interviews" });
+            oTranslationsToAdd.Add(new ArrayList
                 { "optUnfilteredSelectedResponses", 2057, 15, "Unfiltered selected responses" });
-            oTranslationsToAdds.Add(new ArrayList
+            oTranslationsToAdd.Add(new ArrayList
                 { "optUnfilteredSelectedResponses", 1036, 15, "Réponses sélectionnées sans filtre" });
-            oTranslationsToAdds.Add(new ArrayList { "optUnfilteredQuestionBase", 2057, 15, "Unfiltered question base" });
-            oTranslationsToAdds.Add(new ArrayList { "optUnfilteredQuestionBase", 1036, 15, "Base question sans filtre" });
-            oTranslationsToAdds.Add(new ArrayList
+            oTranslationsToAdd.Add(new ArrayList { "optUnfilteredQuestionBase", 2057, 15, "Unfiltered question base" });
+            oTranslationsToAdd.Add(new ArrayList { "optUnfilteredQuestionBase", 1036, 15, "Base question sans filtre" });
+            oTranslationsToAdd.Add(new ArrayList
                 { "optUnfilteredAnsweringBase", 2057, 15, "Unfiltered answering base" });
-            oTranslationsToAdds.Add(new ArrayList { "optUnfilteredAnsweringBase", 1036, 15, "Base répondants sans filtre" });
-            oTranslationsToAdds.Add(new ArrayList { "optQuestionTableBase", 2057, 15, "Question table base" });
-            oTranslationsToAdds.Add(new ArrayList { "optQuestionTableBase", 1036, 15, "Base tableau de question" });
-            oTranslationsToAdds.Add(new ArrayList
+            oTranslationsToAdd.Add(new ArrayList { "optUnfilteredAnsweringBase", 1036, 15, "Base répondants sans filtre" });
+            oTranslationsToAdd.Add(new ArrayList { "optQuestionTableBase", 2057, 15, "Question table base" });
+            oTranslationsToAdd.Add(new ArrayList { "optQuestionTableBase", 1036, 15, "Base tableau de question" });
+            oTranslationsToAdd.Add(new ArrayList
                 { "optAllInterviewsTableBase", 2057, 15, "All interviews for question table" });
-            oTranslationsToAdds.Add(new ArrayList
+            oTranslationsToAdd.Add(new ArrayList
                 { "optAllInterviewsTableBase", 1036, 15, "Toutes les interviews du tableau de question" });
-            oTranslationsToAdds.Add(new ArrayList { "txtLoopInRow", 2057, 5, "{Row level}" });
-            oTranslationsToAdds.Add(new ArrayList { "txtLoopInRow", 1036, 5, "{Niveau en ligne}" });
-            oTranslationsToAdds.Add(new ArrayList { "txtLoopInColumn", 2057, 5, "{Column level}" });
-            oTranslationsToAdds.Add(new ArrayList { "txtLoopInColumn", 1036, 5, "{Niveau en colonne}" });
+            oTranslationsToAdd.Add(new ArrayList { "txtLoopInRow", 2057, 5, "{Row level}" });
+            oTranslationsToAdd.Add(new ArrayList { "txtLoopInRow", 1036, 5, "{Niveau en ligne}" });
+            oTranslationsToAdd.Add(new ArrayList { "txtLoopInColumn", 2057, 5, "{Column level}" });
+            oTranslationsToAdd.Add(new ArrayList { "txtLoopInColumn", 1036, 5, "{Niveau en colonne}" });
 
             var oQuery = new QueryTransaction();
-            foreach (ArrayList oTranslation in oTranslationsToAdds)
+            foreach (ArrayList oTranslation in oTranslationsToAdd)
             {
                 // Rows whose language id is not in the language collection are skipped. Each key
                 // has an English row followed by a French row.
@@ -274,9 +274,9 @@ namespace ValneTec.CompleteSetup
 
             // The call waits 45 seconds after setup. The Elapsed handler stops the timer, so the
             // call is made only once.
-            _generateSurveyStructureTimer = new Timer(45000);
-            _generateSurveyStructureTimer.Elapsed += GenerateSurveyStructureTimer_Elapsed;
-            _generateSurveyStructureTimer.Start();
+            _mGenerateSurveyStructureTimer = new Timer(45000);
+            _mGenerateSurveyStructureTimer.Elapsed += GenerateSurveyStructureTimer_Elapsed;
+            _mGenerateSurveyStructureTimer.Start();
         }
 
 
@@ -290,11 +290,11 @@ namespace ValneTec.CompleteSetup
             string serverIISPath;
             // The IIS web root read from the registry is the base for both the SyvonixVista and
             // SyvonixVistaReader folders. An empty value means IIS is treated as absent.
-            string fullWinServerPath = serverIISPath = DbRegistry.ReadKey(@"Software\Microsoft\InetStp\", "PathWWWRoot");
+            string readerIISPath = serverIISPath = DbRegistry.ReadKey(@"Software\Microsoft\InetStp\", "PathWWWRoot");
             if (serverIISPath.Length != 0)
             {
                 serverIISPath += @"\SyvonixVista\";
-                fullWinServerPath += @"\SyvonixVistaReader\";
+                readerIISPath += @"\SyvonixVistaReader\";
                 if (!Directory.Exists(serverIISPath))
                 {
                     // A missing folder is cleared to empty. Every later check, and _mHasWebSite,
@@ -306,9 +306,9 @@ namespace ValneTec.CompleteSetup
                     _mAppSettings[AppSettings.eKey.ServerDataPath] = serverIISPath;
                 }
 
-                if (!Directory.Exists(fullWinServerPath))
+                if (!Directory.Exists(readerIISPath))
                 {
-                    fullWinServerPath = string.Empty;
+                    readerIISPath = string.Empty;
                 }
             }
 
@@ -421,13 +421,13 @@ namespace ValneTec.CompleteSetup
                 }
             }
 
-            if (fullWinServerPath.Length != 0)
+            if (readerIISPath.Length != 0)
             {
                 try
                 {
-                    DirectorySecurity.DirectoryPermission.SetPermission(fullWinServerPath, "IIS_WPG",
+                    DirectorySecurity.DirectoryPermission.SetPermission(readerIISPath, "IIS_WPG",
                         DirectorySecurity.DirectoryPermission.Permission.TOTAL);
-                    DirectorySecurity.DirectoryPermission.SetPermission(fullWinServerPath, "IIS_IUSRS",
+                    DirectorySecurity.DirectoryPermission.SetPermission(readerIISPath, "IIS_IUSRS",
                         DirectorySecurity.DirectoryPermission.Permission.TOTAL);
                 }
                 catch
@@ -451,7 +451,7 @@ namespace ValneTec.CompleteSetup
         {
             // The timer is stopped first because System.Timers.Timer repeats by default. The
             // handler runs on a thread-pool thread.
-            _generateSurveyStructureTimer.Stop();
+            _mGenerateSurveyStructureTimer.Stop();
             WriteEvent("Generate the survey structure of example survey", EventLogEntryType.Information);
 
             IRemoteCall oRemote = RemoteFactory.GetRemoteCall(eRemoteService.Web);

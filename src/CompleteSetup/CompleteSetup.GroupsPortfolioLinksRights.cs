@@ -371,9 +371,9 @@ namespace ValneTec.CompleteSetup
 
             // Seeding happens only on an empty table, so running setup again never duplicates the
             // default layouts, and any rows already present stay untouched.
-            string query_exists = "SELECT count(*) As TheCount FROM AV_PortfolioLinks_Layouts";
+            string queryExists = "SELECT count(*) As TheCount FROM AV_PortfolioLinks_Layouts";
             Query q = QueryFactory.GetQuery();
-            IDataReader r = q.GetReader(query_exists);
+            IDataReader r = q.GetReader(queryExists);
             // A null reader or schema ends the method quietly, and nothing is seeded.
             if (r == null)
             {
@@ -411,15 +411,15 @@ namespace ValneTec.CompleteSetup
 
             // Each row is built from a clone of the shared base fields. Setting Name or PagePath
             // on one clone must not change the other insert.
-            IDbFieldCollection dbFields2 = ((ICloneable<IDbFieldCollection>)dbFields).Clone();
-            dbFields2["Name"].Value = "Sidebar";
-            dbFields2["PagePath"].Value = "Sidebar/Index.html";
-            transaction.Add(Query.GetInsertQuery("AV_PortfolioLinks_Layouts", dbFields2));
+            IDbFieldCollection sidebarFields = ((ICloneable<IDbFieldCollection>)dbFields).Clone();
+            sidebarFields["Name"].Value = "Sidebar";
+            sidebarFields["PagePath"].Value = "Sidebar/Index.html";
+            transaction.Add(Query.GetInsertQuery("AV_PortfolioLinks_Layouts", sidebarFields));
 
-            IDbFieldCollection dbFields3 = ((ICloneable<IDbFieldCollection>)dbFields).Clone();
-            dbFields3["Name"].Value = "Horizontal menu";
-            dbFields3["PagePath"].Value = "HorizontalMenu/Index.html";
-            transaction.Add(Query.GetInsertQuery("AV_PortfolioLinks_Layouts", dbFields3));
+            IDbFieldCollection horizontalMenuFields = ((ICloneable<IDbFieldCollection>)dbFields).Clone();
+            horizontalMenuFields["Name"].Value = "Horizontal menu";
+            horizontalMenuFields["PagePath"].Value = "HorizontalMenu/Index.html";
+            transaction.Add(Query.GetInsertQuery("AV_PortfolioLinks_Layouts", horizontalMenuFields));
 
             // Both layouts are inserted in one transaction, so either both exist or neither does.
             q.Execute(transaction);
@@ -450,9 +450,9 @@ namespace ValneTec.CompleteSetup
         {
             WriteInLogFile("Add default data in AV_PortfolioLinks_Themes table");
 
-            string query_exists = "SELECT count(*) As TheCount FROM AV_PortfolioLinks_Themes";
+            string queryExists = "SELECT count(*) As TheCount FROM AV_PortfolioLinks_Themes";
             Query q = QueryFactory.GetQuery();
-            IDataReader r = q.GetReader(query_exists);
+            IDataReader r = q.GetReader(queryExists);
             if (r == null)
             {
                 return;
@@ -485,17 +485,17 @@ namespace ValneTec.CompleteSetup
             dbFields["UpdatedBy"].Value = 1;
             dbFields["UpdateDate"].Value = DateTime.Now.ToOADate();
 
-            IDbFieldCollection dbFields2 = ((ICloneable<IDbFieldCollection>)dbFields).Clone();
-            dbFields2["Name"].Value = "Default";
+            IDbFieldCollection themeFields = ((ICloneable<IDbFieldCollection>)dbFields).Clone();
+            themeFields["Name"].Value = "Default";
             // The stylesheet is stored verbatim as the theme definition. Its selectors depend on
             // the layout classes for the sidebar and horizontal menu pages.
-            dbFields2["Definition"].Value = "/** SHARED STYLES ACROSS LAYOUTS */\r\n\r\n/** Header & Footer */\r\nheader, footer {\r\n    background : #444;\r\n    color : #fff;\r\n    border-bottom: 1px solid #000;\r\n    border-top: 1px solid #000;\r\n}\r\nheader a, footer a { color : #fff;}\r\n#footer_right      { color: #ddd; }\r\n\r\n/** Main menu */\r\n#main_menu         { background: #f0f0f0; }\r\n\r\n/** Command, action, button */\r\n#apply {\r\n    color       : #eee;\r\n    background  : #007dc5;\r\n    border      : 1px solid #0070B1;\r\n    border-radius: 2px;\r\n    transition  : all ease-in-out .3s;\r\n}\r\n#apply:hover {\r\n    color       : #fff;\r\n    background  : #0070B1;\r\n}\r\n#reset          { color: #444; }\r\n#download {\r\n    text-decoration         : none;\r\n    border                  : 1px solid #aaa;\r\n    transition              : all ease-in-out .3s;\r\n    font-weight             : bold;\r\n    color                   : #666;\r\n}\r\n#download:hover        { border : 1px solid #888; }\r\n\r\n/** List of portfolio items */\r\n.portfolio-item-type { background: url('Styles/analysis_spritesheet_20x20.png') no-repeat; }\r\n\r\n/* section page */\r\n.portfolio-item-type.section-page { background-position:-180px 0; }\r\nli:hover .portfolio-item-type.section-page {background-position: -180px -20px; }\r\nli.selected .portfolio-item-type.section-page {background-position: -200px -80px;}\r\n.select2-results .select2-highlighted .portfolio-item-type.section-page {background-position: -200px -80px;}\r\n\r\n/* cross tab */\r\n.portfolio-item-type.cross-tab    { background-position: -500px -40px; }\r\nli:hover .portfolio-item-type.cross-tab {background-position: -500px -20px;}\r\nli.selected .portfolio-item-type.cross-tab {background-position: -500px 0;}\r\n.select2-results .select2-highlighted .portfolio-item-type.cross-tab {background-position: -500px 0;}\r\n\r\n/* raw data */\r\n.portfolio-item-type.raw-data     { background-position: -480px -160px; }\r\nli:hover .portfolio-item-type.raw-data     { background-position: -480px -140px; }\r\nli.selected .portfolio-item-type.raw-data {background-position: -480px -100px}\r\n.select2-results .select2-highlighted .portfolio-item-type.raw-data {background-position: -480px -100px}\r\n\r\n\r\n/** Table of content */\r\n#toc                             { background: #5B5B5B; }\r\n#toc_content a                   { color:#eee; text-decoration: none; }\r\n#toc_content a:hover             { color :#fff; }\r\n#toc_content .active             { background : #0094e4; }\r\n#toc_content .pagination-current { color : #fff; }\r\n#toc_content .pagination-icon    { background: url('Styles/analysis_spritesheet_20x20.png') no-repeat; }\r\n#toc_content .pagination-icon.pagination-table { background-position: -260px -163px; }\r\n#toc_content .pagination-icon.pagination-chart { background-position: -280px -43px; }\r\n\r\n\r\n/** SPECIFIC STYLES FOR SIDEBAR LAYOUT (Prefix by .layout-sidebar) */\r\n\r\n/** Sidebar */\r\n.layout-sidebar section#main aside {\r\n    background      : #ddd;\r\n    border-right    : 1px solid #ccc;\r\n}\r\n\r\n/** List of portfolio items */\r\n.layout-sidebar #items_list {\r\n    padding-top: 25px;\r\n    border-top: 1px solid rgb(204,204,204);\r\n}\r\n\r\n.layout-sidebar #items li a {\r\n    color: #444;\r\n    text-decoration: none;\r\n}\r\n\r\n.layout-sidebar #items li a:hover {\r\n    color: #222;\r\n    text-decoration: underline;\r\n}\r\n\r\n/** List of portfolio items */\r\n.layout-sidebar #items li.selected {\r\n    background : #0094e4;\r\n}\r\n.layout-sidebar #items li.selected a.portfolio-item-name {\r\n    color : #fff;\r\n}\r\n/** Download btn */\r\n.layout-sidebar #download {\r\n    background              : #ccc;\r\n}\r\n.layout-sidebar #download:hover {\r\n    background          : #aaa;\r\n    color               : #444;\r\n}\r\n\r\n/**  SPECIFIC STYLES FOR HORIZONTAL MENU LAYOUT (Prefix by .layout-horizontal)*/\r\n\r\n/** Horizontal menu */\r\n.layout-horizontal-menu #main_menu {\r\n    border-bottom   : 1px solid #bbb;\r\n}\r\n\r\n/** Layout download */\r\n.layout-horizontal-menu #download {\r\n    background              : #ddd;\r\n}\r\n.layout-horizontal-menu #download:hover {\r\n    background              : #bbb;\r\n    color                   : #666;\r\n}";
-            dbFields2["Version"].Value = (int)PortfolioLinkTheme.eVersion._100;
+            themeFields["Definition"].Value = "/** SHARED STYLES ACROSS LAYOUTS */\r\n\r\n/** Header & Footer */\r\nheader, footer {\r\n    background : #444;\r\n    color : #fff;\r\n    border-bottom: 1px solid #000;\r\n    border-top: 1px solid #000;\r\n}\r\nheader a, footer a { color : #fff;}\r\n#footer_right      { color: #ddd; }\r\n\r\n/** Main menu */\r\n#main_menu         { background: #f0f0f0; }\r\n\r\n/** Command, action, button */\r\n#apply {\r\n    color       : #eee;\r\n    background  : #007dc5;\r\n    border      : 1px solid #0070B1;\r\n    border-radius: 2px;\r\n    transition  : all ease-in-out .3s;\r\n}\r\n#apply:hover {\r\n    color       : #fff;\r\n    background  : #0070B1;\r\n}\r\n#reset          { color: #444; }\r\n#download {\r\n    text-decoration         : none;\r\n    border                  : 1px solid #aaa;\r\n    transition              : all ease-in-out .3s;\r\n    font-weight             : bold;\r\n    color                   : #666;\r\n}\r\n#download:hover        { border : 1px solid #888; }\r\n\r\n/** List of portfolio items */\r\n.portfolio-item-type { background: url('Styles/analysis_spritesheet_20x20.png') no-repeat; }\r\n\r\n/* section page */\r\n.portfolio-item-type.section-page { background-position:-180px 0; }\r\nli:hover .portfolio-item-type.section-page {background-position: -180px -20px; }\r\nli.selected .portfolio-item-type.section-page {background-position: -200px -80px;}\r\n.select2-results .select2-highlighted .portfolio-item-type.section-page {background-position: -200px -80px;}\r\n\r\n/* cross tab */\r\n.portfolio-item-type.cross-tab    { background-position: -500px -40px; }\r\nli:hover .portfolio-item-type.cross-tab {background-position: -500px -20px;}\r\nli.selected .portfolio-item-type.cross-tab {background-position: -500px 0;}\r\n.select2-results .select2-highlighted .portfolio-item-type.cross-tab {background-position: -500px 0;}\r\n\r\n/* raw data */\r\n.portfolio-item-type.raw-data     { background-position: -480px -160px; }\r\nli:hover .portfolio-item-type.raw-data     { background-position: -480px -140px; }\r\nli.selected .portfolio-item-type.raw-data {background-position: -480px -100px}\r\n.select2-results .select2-highlighted .portfolio-item-type.raw-data {background-position: -480px -100px}\r\n\r\n\r\n/** Table of content */\r\n#toc                             { background: #5B5B5B; }\r\n#toc_content a                   { color:#eee; text-decoration: none; }\r\n#toc_content a:hover             { color :#fff; }\r\n#toc_content .active             { background : #0094e4; }\r\n#toc_content .pagination-current { color : #fff; }\r\n#toc_content .pagination-icon    { background: url('Styles/analysis_spritesheet_20x20.png') no-repeat; }\r\n#toc_content .pagination-icon.pagination-table { background-position: -260px -163px; }\r\n#toc_content .pagination-icon.pagination-chart { background-position: -280px -43px; }\r\n\r\n\r\n/** SPECIFIC STYLES FOR SIDEBAR LAYOUT (Prefix by .layout-sidebar) */\r\n\r\n/** Sidebar */\r\n.layout-sidebar section#main aside {\r\n    background      : #ddd;\r\n    border-right    : 1px solid #ccc;\r\n}\r\n\r\n/** List of portfolio items */\r\n.layout-sidebar #items_list {\r\n    padding-top: 25px;\r\n    border-top: 1px solid rgb(204,204,204);\r\n}\r\n\r\n.layout-sidebar #items li a {\r\n    color: #444;\r\n    text-decoration: none;\r\n}\r\n\r\n.layout-sidebar #items li a:hover {\r\n    color: #222;\r\n    text-decoration: underline;\r\n}\r\n\r\n/** List of portfolio items */\r\n.layout-sidebar #items li.selected {\r\n    background : #0094e4;\r\n}\r\n.layout-sidebar #items li.selected a.portfolio-item-name {\r\n    color : #fff;\r\n}\r\n/** Download btn */\r\n.layout-sidebar #download {\r\n    background              : #ccc;\r\n}\r\n.layout-sidebar #download:hover {\r\n    background          : #aaa;\r\n    color               : #444;\r\n}\r\n\r\n/**  SPECIFIC STYLES FOR HORIZONTAL MENU LAYOUT (Prefix by .layout-horizontal)*/\r\n\r\n/** Horizontal menu */\r\n.layout-horizontal-menu #main_menu {\r\n    border-bottom   : 1px solid #bbb;\r\n}\r\n\r\n/** Layout download */\r\n.layout-horizontal-menu #download {\r\n    background              : #ddd;\r\n}\r\n.layout-horizontal-menu #download:hover {\r\n    background              : #bbb;\r\n    color                   : #666;\r\n}";
+            themeFields["Version"].Value = (int)PortfolioLinkTheme.eVersion._100;
 
             // The share row refers to the identity that the theme insert gets, which is not 1 once
             // themes were deleted. The share is written only if the theme is.
             int themeId = 0;
-            if (!q.Execute(Query.GetInsertQuery("AV_PortfolioLinks_Themes", dbFields2), ref themeId, "AV_PortfolioLinks_Themes", "PortfolioLinkThemeId"))
+            if (!q.Execute(Query.GetInsertQuery("AV_PortfolioLinks_Themes", themeFields), ref themeId, "AV_PortfolioLinks_Themes", "PortfolioLinkThemeId"))
             {
                 return;
             }

@@ -137,12 +137,12 @@ namespace ValneTec.CompleteSetup
 
             // If no row qualifies, the id stays 0, and the update below then only touches a row
             // whose TabStyleId is 0.
-            int iCount = 0;
+            int iTabStyleId = 0;
             if (r.Read())
-                iCount = (int)r["TabStyleId"];
+                iTabStyleId = (int)r["TabStyleId"];
             r.Close();
             // update default flag for VISTA
-            sSql = "UPDATE AV_TabStyles SET DefaultV6=-1 WHERE TabStyleId = " + iCount;
+            sSql = "UPDATE AV_TabStyles SET DefaultV6=-1 WHERE TabStyleId = " + iTabStyleId;
             q.Execute(sSql);
         }
 
@@ -189,25 +189,25 @@ namespace ValneTec.CompleteSetup
             // Changes are only queued here and are applied by Update(). The OnAdd handler runs
             // only when InversionType is newly added, which makes its data migration a one-time
             // step.
-            TableUpdater tasksManager = new TableUpdater("AV_Tasks", "");
+            TableUpdater tasksUpdater = new TableUpdater("AV_Tasks", "");
 
             // Remove old fields
-            tasksManager.RemoveField("FolderId");
-            tasksManager.RemoveField("FolderContentId");
-            tasksManager.RemoveField("PID");
+            tasksUpdater.RemoveField("FolderId");
+            tasksUpdater.RemoveField("FolderContentId");
+            tasksUpdater.RemoveField("PID");
 
             // Add the new fields
-            tasksManager.AddField(new FieldUpdater("Periodicity", FieldUpdater.eFieldType.Memo, String.Empty));
-            tasksManager.AddField(new FieldUpdater("NextExecution", FieldUpdater.eFieldType.Double, 0));
-            tasksManager.AddField(new FieldUpdater("IsRunning", FieldUpdater.eFieldType.Boolean, 0));
+            tasksUpdater.AddField(new FieldUpdater("Periodicity", FieldUpdater.eFieldType.Memo, String.Empty));
+            tasksUpdater.AddField(new FieldUpdater("NextExecution", FieldUpdater.eFieldType.Double, 0));
+            tasksUpdater.AddField(new FieldUpdater("IsRunning", FieldUpdater.eFieldType.Boolean, 0));
             FieldUpdater inversionTypeField = new FieldUpdater("InversionType", FieldUpdater.eFieldType.Long, 0);
             inversionTypeField.OnAdd += new FieldAdded(inversionTypeField_OnAdd);
-            tasksManager.AddField(inversionTypeField);
+            tasksUpdater.AddField(inversionTypeField);
 
             // Adds the common database-object fields shared by other tables.
-            tasksManager.AddDbObjectFields();
+            tasksUpdater.AddDbObjectFields();
 
-            tasksManager.Update();
+            tasksUpdater.Update();
         }
 
         /// <summary>
@@ -305,11 +305,11 @@ namespace ValneTec.CompleteSetup
                 {
                     q.Execute(transaction);
 
-                    TableUpdater tasksManager = new TableUpdater("AV_Tasks", "");
-                    tasksManager.RemoveField("StartHour");
-                    tasksManager.RemoveField("EveryType");
-                    tasksManager.RemoveField("EveryValue");
-                    tasksManager.Update();
+                    TableUpdater tasksUpdater = new TableUpdater("AV_Tasks", "");
+                    tasksUpdater.RemoveField("StartHour");
+                    tasksUpdater.RemoveField("EveryType");
+                    tasksUpdater.RemoveField("EveryValue");
+                    tasksUpdater.Update();
                 }
             }
         }

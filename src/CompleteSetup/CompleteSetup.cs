@@ -24,7 +24,7 @@ namespace ValneTec.CompleteSetup
         private static ICompleteSetup _sInstance;
         private bool _mIsGenerateExampleSurveyStructure;
         private int _mNExampleSurveyId;
-        private Timer _generateSurveyStructureTimer;
+        private Timer _mGenerateSurveyStructureTimer;
 
 
         public void Verify()
@@ -490,10 +490,10 @@ namespace ValneTec.CompleteSetup
 
             // If any language is already flagged as translated, the flags are left alone. Only
             // when none is flagged are 2057 and 1036 marked, using -1 as the true value.
-            bool isMustBeTranslated = reader.Read();
+            bool isAnyTranslated = reader.Read();
             reader.Close();
 
-            if (!isMustBeTranslated)
+            if (!isAnyTranslated)
             {
                 selectOperation.Execute("UPDATE AV_Language SET IsTranslated=-1 WHERE LanguageId=2057 OR LanguageId=1036");
             }
