@@ -135,7 +135,7 @@ namespace ValneTec
                 if (p.ProcessName.IndexOf("AVTasksManager", StringComparison.Ordinal) != -1) pAvTaskManager = p;
             }
 
-            //kill the main askiavista process (in order to be sure that the taskmanager will close)
+            //kill the main SyvonixVista process (in order to be sure that the taskmanager will close)
             if (pAvServer != null)
             {
                 try
@@ -232,16 +232,16 @@ namespace ValneTec
 
         }
 
-        private void WriteLine(string Message)
+        private void WriteLine(string message)
         {
             // Context is null outside an installer run, so messages then go to the console.
             if (Context == null)
             {
-                Console.WriteLine(Message);
+                Console.WriteLine(message);
                 return;
             }
 
-            Context.LogMessage(Message);
+            Context.LogMessage(message);
         }
     }
 }
