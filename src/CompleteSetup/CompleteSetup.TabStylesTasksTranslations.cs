@@ -281,10 +281,8 @@ namespace ValneTec.CompleteSetup
                         case eTaskFrequence.Hour:
                             // For hourly tasks EveryValue is an interval in minutes, e.g. 90 gives
                             // Hour 1 and Minute 30. This overwrites the time taken from StartHour.
-                            int iHour = iValue / 60;
-                            int iMinute = iValue % 60;
-                            task.Hour = iHour;
-                            task.Minute = iMinute;
+                            task.Hour = iValue / 60;
+                            task.Minute = iValue % 60;
                             break;
                         case eTaskFrequence.Day:
                             task.Day = iValue;
